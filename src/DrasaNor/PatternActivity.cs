@@ -12,6 +12,7 @@ using Android.Graphics;
 using Android.Graphics.Drawables;
 using Android.Content;
 using AngleSharp.Html.Parser;
+using AngleSharp.Dom;
 using Android.Text;
 using Android.Views.InputMethods;
 using Android.Preferences;
@@ -21,6 +22,7 @@ using System.Data;
 using Mono.Data.Sqlite;
 using Android.Runtime;
 using System.Threading.Tasks;
+using TransportType = Android.Net.TransportType;
 
 namespace DrasaNor
 {

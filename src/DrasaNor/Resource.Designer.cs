@@ -31,6 +31,8 @@ namespace DrasaNor {
 			
 			public const int edittext_hint_color = 2131099651;
 			
+			public const int white = 2131099652;
+			
 			public const int textview_font_color = 2131099650;
 			
 			static Color() {
@@ -74,6 +76,10 @@ namespace DrasaNor {
 			public const int track = 2130837518;
 			
 			public const int @unchecked = 2130837519;
+			
+			public const int icon_right_64 = 2130837520;
+			
+			public const int icon_settings_64 = 2130837521;
 			
 			static Drawable() {
 				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
@@ -163,6 +169,28 @@ namespace DrasaNor {
 			
 			public const int txtWifiPassword = 2131296279;
 			
+			public const int save = 2131296295;
+			
+			public const int CheckPassword = 2131296296;
+			
+			public const int WiFiNames = 2131296297;
+			
+			public const int WiFiPassword = 2131296298;
+			
+			public const int PCNAddress = 2131296299;
+			
+			public const int PCNPort = 2131296300;
+			
+			public const int PCNObject = 2131296301;
+			
+			public const int svPanelSettings = 2131296302;
+			
+			public const int ReadSettingsProgressBar = 2131296303;
+			
+			public const int tl_wifi_objects = 2131296304;
+			
+			public const int sectingsitem = 2131296305;
+			
 			static Id() {
 				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
 			}
@@ -181,6 +209,10 @@ namespace DrasaNor {
 			
 			public const int Settings = 2130968579;
 			
+			public const int Activity_Main = 2130968580;
+			
+			public const int PatternLayout = 2130968581;
+			
 			static Layout() {
 				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
 			}
@@ -192,6 +224,8 @@ namespace DrasaNor {
 		public class Menu {
 			
 			public const int menuMain = 2131230720;
+			
+			public const int main_menu = 2131230721;
 			
 			static Menu() {
 				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
@@ -238,6 +272,14 @@ namespace DrasaNor {
 			public const int TimeStampServer = 2131034119;
 			
 			public const int app_name = 2131034112;
+			
+			public const int NameConfigure = 2131034122;
+			
+			public const int pcnObjNumberValue = 2131034123;
+			
+			public const int pcnPortValue = 2131034124;
+			
+			public const int program_name = 2131034125;
 			
 			static String() {
 				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
