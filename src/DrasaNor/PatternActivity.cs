@@ -141,6 +141,16 @@ namespace DrasaNor
             pcnObject.TextChanged += Param_TextChanged;
             pcnObject.SetTypeface(fontBold, TypefaceStyle.Bold);
 
+            // With "save last values" on, the fields start from the saved device; the panel's own
+            // values replace them once read.
+            if (device != null && settings.GetBoolean("SaveLastValue", false))
+            {
+                wifiName.Text = device.SSID;
+                passwordWifi.Text = device.WiFiPassword;
+                pcnAddress.Text = device.Pcn.Address;
+                pcnPort.Text = device.Pcn.Port.ToString();
+            }
+
             ScrollView svPanelSettings = FindViewById<ScrollView>(Resource.Id.svPanelSettings);
             svPanelSettings.Enabled = false;
 
@@ -279,7 +289,6 @@ namespace DrasaNor
                     }
 
                 }
-            }
             catch (Exception e)
             {
                 error = e;
