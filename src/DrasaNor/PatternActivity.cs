@@ -289,6 +289,9 @@ namespace DrasaNor
                     }
 
                 }
+                // No attempt read the panel's form: that is a failure too.
+                error = new WebException("Не удалось загрузить настройки из прибора");
+            }
             catch (Exception e)
             {
                 error = e;
