@@ -195,11 +195,10 @@ namespace Android.Content
         readonly Dictionary<string, string> extras = new Dictionary<string, string>();
         public Type Component { get; }
         public string Action { get; }
-        public Android.Net.Uri Data { get; }
 
         public Intent(string action) { Action = action; }
         public Intent(Context packageContext, Type type) { Component = type; }
-        public Intent(string action, Android.Net.Uri uri) { Action = action; Data = uri; }
+        public Intent(string action, Android.Net.Uri uri) { Action = action; }
 
         public Intent PutExtra(string name, string value)
         {

@@ -42,6 +42,7 @@ namespace Stubs
         public readonly System.Net.IPAddress PanelAddress;
         public (Activity Activity, string[] Permissions, int Code)? PermissionRequest;
 
+        public readonly Type Launcher;
         readonly Type resource;
         readonly BlockingCollection<Action> queue = new BlockingCollection<Action>();
         readonly Thread ui;
@@ -69,7 +70,6 @@ namespace Stubs
             ui.Start();
         }
 
-        public readonly Type Launcher;
         string GrantedFile => Path.Combine(DataDir, "permissions");
 
         void Loop()

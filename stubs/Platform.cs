@@ -76,8 +76,7 @@ namespace Android.Graphics.Drawables
 
     public class ColorDrawable : Drawable
     {
-        public ColorDrawable(Color color) { Color = color; }
-        public Color Color { get; }
+        public ColorDrawable(Color color) { }
     }
 }
 

@@ -58,10 +58,7 @@ namespace Android.Views
         internal IEnumerable<View> Tree() =>
             new[] { this }.Concat((this as ViewGroup)?.Children.ToList().SelectMany(c => c.Tree()) ?? Enumerable.Empty<View>());
 
-        public class FocusChangeEventArgs : EventArgs
-        {
-            public bool HasFocus { get; set; }
-        }
+        public class FocusChangeEventArgs : EventArgs { }
     }
 
     public class ViewGroup : View
@@ -195,8 +192,7 @@ namespace Android.Widget
     {
         public class ItemClickEventArgs : EventArgs
         {
-            public ItemClickEventArgs(View view, int position) { View = view; Position = position; }
-            public View View { get; }
+            public ItemClickEventArgs(int position) { Position = position; }
             public int Position { get; }
         }
     }
@@ -216,7 +212,7 @@ namespace Android.Widget
         public AutoCompleteTextView(Context context) : base(context) { }
         public ArrayAdapter Adapter { get; set; }
         public event EventHandler<AdapterView.ItemClickEventArgs> ItemClick;
-        internal void OnItemClick(int position) => ItemClick?.Invoke(this, new AdapterView.ItemClickEventArgs(this, position));
+        internal void OnItemClick(int position) => ItemClick?.Invoke(this, new AdapterView.ItemClickEventArgs(position));
     }
 
     public class Button : TextView
