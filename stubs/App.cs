@@ -77,7 +77,7 @@ namespace Android.App
 
         public void SetContentView(int layoutResID) => Content = Host.Current.Inflate(this, Host.Current.ResourceFile("layout", "Layout", layoutResID));
         public void SetTitle(int titleId) => Title = GetString(titleId);
-        public View FindViewById(int id) => Content?.Tree().FirstOrDefault(v => v.Id == id);
+        public View FindViewById(int id) => Content?.Tree().Select(t => t.View).FirstOrDefault(v => v.Id == id);
         public T FindViewById<T>(int id) where T : View => (T)FindViewById(id);
 
         public void RunOnUiThread(Action action)

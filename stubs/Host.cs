@@ -140,6 +140,9 @@ namespace Stubs
                 .FirstOrDefault(e => (string)e.Attribute("name") == name)?.Value
             ?? throw new Android.Content.Res.Resources.NotFoundException(kind + " " + name);
 
+        /// <summary>The id of @+id/name or @id/name.</summary>
+        public int IdOf(string reference) => Id("Id", reference.Substring(reference.IndexOf('/') + 1));
+
         /// <summary>A literal, or the value of @string/name.</summary>
         public string Text(string raw) => raw != null && raw.StartsWith("@string/") ? Value("string", raw.Substring(8)) : raw;
 
@@ -151,7 +154,7 @@ namespace Stubs
             var type = typeof(View).Assembly.GetType("Android.Widget." + e.Name.LocalName) ?? typeof(View).Assembly.GetType("Android.Views." + e.Name.LocalName);
             var view = (View)Activator.CreateInstance(type, context);
             string id = (string)e.Attribute(A + "id"), visibility = (string)e.Attribute(A + "visibility");
-            if (id != null) view.Id = Id("Id", id.Substring(id.IndexOf('/') + 1));
+            if (id != null) view.Id = IdOf(id);
             if (view is TextView text)
             {
                 text.Text = Text((string)e.Attribute(A + "text")) ?? "";
@@ -251,15 +254,10 @@ namespace Stubs
         // ---- the user's actions ----
 
         /// <summary>The views that show prints, in its order; plain Views (separator lines) are left out.</summary>
-        IEnumerable<(View View, int Depth)> Printable(View view, int depth)
-        {
-            if (view == null || view.GetType() == typeof(View)) yield break;
-            yield return (view, depth);
-            foreach (var child in (view as ViewGroup)?.Children.ToList() ?? new List<View>())
-                foreach (var found in Printable(child, depth + 1)) yield return found;
-        }
+        IEnumerable<(View View, int Depth)> Printable =>
+            Top?.Content?.Tree().Where(t => t.View.GetType() != typeof(View)) ?? Enumerable.Empty<(View, int)>();
 
-        IEnumerable<View> Views => Printable(Top?.Content, 0).Select(p => p.View);
+        IEnumerable<View> Views => Printable.Select(p => p.View);
 
         /// <summary>A view by its id name, its text, or #N from the last show.</summary>
         public View Find(string name) =>
@@ -330,7 +328,7 @@ namespace Stubs
             if (Top == null) { Print("== app details of " + Package + ": " + (Granted.Count == 0 ? "no permission" : string.Join(", ", Granted))); return; }
             Print("== " + Top.Title);
             int n = 0;
-            foreach (var (view, depth) in Printable(Top.Content, 0))
+            foreach (var (view, depth) in Printable)
                 Print(new string(' ', 2 * depth) + "#" + ++n + " " + Describe(view));
             foreach (var dialog in Dialogs) Print("dialog: " + dialog.Title + ": " + dialog.Message + " [ok]");
             if (PermissionRequest != null) Print("permission request open (allow or deny)");

@@ -55,8 +55,9 @@ namespace Android.Views
             return Click != null;
         }
 
-        internal IEnumerable<View> Tree() =>
-            new[] { this }.Concat((this as ViewGroup)?.Children.ToList().SelectMany(c => c.Tree()) ?? Enumerable.Empty<View>());
+        /// <summary>This view and those below it, depth first, each with its depth.</summary>
+        internal IEnumerable<(View View, int Depth)> Tree(int depth = 0) =>
+            new[] { (this, depth) }.Concat((this as ViewGroup)?.Children.ToList().SelectMany(c => c.Tree(depth + 1)) ?? Enumerable.Empty<(View, int)>());
 
         public class FocusChangeEventArgs : EventArgs { }
     }
@@ -131,8 +132,7 @@ namespace Android.Views
         {
             foreach (var item in Host.Current.ResourceFile("menu", "Menu", menuRes).Elements("item"))
             {
-                var id = (string)item.Attribute(Host.A + "id");
-                ((Menu)menu).Items.Add(new MenuItem(Host.Current.Id("Id", id.Substring(id.IndexOf('/') + 1)), Host.Current.Text((string)item.Attribute(Host.A + "title"))));
+                ((Menu)menu).Items.Add(new MenuItem(Host.Current.IdOf((string)item.Attribute(Host.A + "id")), Host.Current.Text((string)item.Attribute(Host.A + "title"))));
             }
         }
     }
