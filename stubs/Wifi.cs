@@ -124,11 +124,12 @@ namespace Android.Net.Wifi
 
         readonly List<WifiConfiguration> configured = new List<WifiConfiguration>();
         List<ScanResult> air = new List<ScanResult>();
-        bool enabled = true;
+        WifiState state = WifiState.Enabled;
         int connected = -1;
 
+        bool enabled => state == WifiState.Enabled;
         public bool IsWifiEnabled => enabled;
-        public WifiState WifiState => enabled ? WifiState.Enabled : WifiState.Disabled;
+        public WifiState WifiState => state;
         public WifiInfo ConnectionInfo => new WifiInfo { NetworkId = connected };
         public DhcpInfo DhcpInfo => new DhcpInfo { ServerAddress = connected == -1 ? 0 : BitConverter.ToInt32(Host.Current.PanelAddress.GetAddressBytes(), 0) };
 
@@ -148,15 +149,34 @@ namespace Android.Net.Wifi
             lock (this) return configured.FirstOrDefault(c => c.NetworkId == netId)?.Ssid.Trim('"');
         }
 
+        /// <summary>Off at once; on half a second later, as the radio takes a moment to come up.</summary>
         public bool SetWifiEnabled(bool enabled)
         {
             lock (this)
             {
-                if (!enabled) Disconnect();
-                this.enabled = enabled;
+                if (!enabled)
+                {
+                    Disconnect();
+                    state = WifiState.Disabled;
+                    Host.Current.Print("Wi-Fi off");
+                }
+                else if (state == WifiState.Disabled)
+                {
+                    state = WifiState.Enabling;
+                    Task.Delay(500).ContinueWith(_ => CameUp());
+                }
             }
-            Host.Current.Print("Wi-Fi " + (enabled ? "on" : "off"));
             return true;
+        }
+
+        void CameUp()
+        {
+            lock (this)
+            {
+                if (state != WifiState.Enabling) return;
+                state = WifiState.Enabled;
+            }
+            Host.Current.Print("Wi-Fi on");
         }
 
         public bool StartScan()
