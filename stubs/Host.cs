@@ -243,6 +243,11 @@ namespace Stubs
             lock (receivers) receivers.RemoveAll(r => r.Receiver == receiver);
         }
 
+        public int ReceiverCount
+        {
+            get { lock (receivers) return receivers.Count; }
+        }
+
         /// <summary>Delivers the broadcast to the receivers registered for it, on the UI loop.</summary>
         public void Broadcast(string action) => Post(() =>
         {

@@ -32,10 +32,11 @@ public class AppTests : IDisposable
         if (Directory.Exists(data)) Directory.Delete(data, true);
     }
 
-    void Start(string panelAddress = "127.0.0.1")
+    void Start(string panelAddress = "127.0.0.1", params string[] granted)
     {
         host?.Dispose();
         host = new Host(typeof(MainActivity).Assembly, data, panelAddress, output);
+        host.Granted.UnionWith(granted);
         host.Air(air);
         host.Start();
     }
@@ -146,12 +147,23 @@ public class AppTests : IDisposable
         host.Answer(true);
         while (host.Get(() => host.Top == null)) host.Back();
         Until(() => Devices().Count == 2);
+        Until(() => host.ReceiverCount == 0);
     }
 
     [Fact]
-    public void List_RefreshesEvery5Seconds_AndShowsTheHintWithNoPanel()
+    public void ADeniedStorage_WithLocationAllowedBefore_StillScans()
+    {
+        Start(granted: new[] { Android.Manifest.Permission.AccessCoarseLocation, Android.Manifest.Permission.AccessFineLocation });
+        host.Answer(false);
+        Until(() => Devices().Count == 2);
+        Assert.DoesNotContain(host.Get(() => host.Stack), s => s is SystemScreen);
+    }
+
+    [Fact]
+    public void List_ComesOnceWiFiIsSwitchedOn_RefreshesEvery5Seconds_AndShowsTheHintWithNoPanel()
     {
         Start();
+        host.WifiOn(false);
         host.Answer(true);
         Until(() => Devices().Count == 2);
         host.Air("Home:2437", "SAV0042:2412");

@@ -50,8 +50,9 @@ namespace DrasaNor
         private WifiReceiver wifiReceiver;
 
         /// <summary>
-        /// Set by the timer tick and cleared at the end of CreatePatternList, so a tick that
-        /// arrives while a scan is still pending does not start another one.
+        /// Set by the timer tick and cleared at the end of CreatePatternList, or at once when
+        /// Wi-Fi is off, so a tick that arrives while a scan is still pending does not start
+        /// another one.
         /// </summary>
         private bool isSearch = false;
 
@@ -217,9 +218,10 @@ namespace DrasaNor
 
         public override void OnRequestPermissionsResult(int requestCode, string[] permissions, [GeneratedEnum] Android.Content.PM.Permission[] grantResults)
         {
-            // The decision comes from the last location permission processed in array order.
-            // ChangeWifiState and other entries do not affect it.
-            bool permissionGranted = false;
+            // The decision comes from the last location permission processed in array order; with
+            // none in the request, location was granted before. ChangeWifiState and other entries
+            // do not affect it.
+            bool permissionGranted = CheckSelfPermission(Manifest.Permission.AccessFineLocation) == Permission.Granted;
             if (requestCode == 1)
             {
                 for (int i = 0; i < permissions.Length; i++)
@@ -279,16 +281,25 @@ namespace DrasaNor
         public void GetWifiNetworks()
         {
             // Wi-Fi is switched on programmatically only up to API 28. On newer versions the user
-            // must enable it, and the else branch shows a hint.
+            // must enable it, and the else branch shows a hint. Wi-Fi that is still coming on is
+            // scanned as on, so the timer starts and a later tick finds its results.
             if (!wifi.IsWifiEnabled && (int)Android.OS.Build.VERSION.SdkInt <= 28)
             {
                 wifi.SetWifiEnabled(true);
             }
 
-            if (wifi.WifiState == Android.Net.WifiState.Enabled)
+            if (wifi.WifiState == Android.Net.WifiState.Enabled || wifi.WifiState == Android.Net.WifiState.Enabling)
             {
                 // A new receiver is registered before every scan. WifiReceiver_OnScanCompleted
-                // unregisters it after the first result, so only one receiver is active at a time.
+                // unregisters it after the first result, and one still waiting from an earlier
+                // call is unregistered here, so only one receiver is active at a time.
+                try
+                {
+                    this.ApplicationContext.UnregisterReceiver(wifiReceiver);
+                }
+                catch
+                {
+                }
                 wifiReceiver = new WifiReceiver();
                 this.ApplicationContext.RegisterReceiver(wifiReceiver, new IntentFilter(Android.Net.Wifi.WifiManager.ScanResultsAvailableAction));
                 wifiReceiver.OnScanCompleted += WifiReceiver_OnScanCompleted;
@@ -317,6 +328,8 @@ namespace DrasaNor
             }
             else
             {
+                // No scan is pending, so the next tick may search again.
+                isSearch = false;
                 string message = string.Format("На устройстве выключен Wi-Fi. Включите  Wi-Fi и повторите попытку.");
                 Toast.MakeText(this.ApplicationContext, message, ToastLength.Long).Show();
             }
