@@ -46,9 +46,9 @@ public class AppTests : IDisposable
         get { lock (output) return output.ToString(); }
     }
 
-    static void Until(Func<bool> condition)
+    static void Until(Func<bool> condition, int seconds = 20)
     {
-        var end = DateTime.Now.AddSeconds(20);
+        var end = DateTime.Now.AddSeconds(seconds);
         while (!condition())
         {
             Assert.True(DateTime.Now < end, "timed out");
@@ -225,7 +225,7 @@ public class AppTests : IDisposable
     }
 
     [Fact]
-    public void AnUnreachablePanel_ShowsTheErrorDialog_AndEnablesTheFields()
+    public void AnUnreachablePanel_OrOneThatLeavesTheAir_ShowsTheErrorDialog_AndEnablesTheFields()
     {
         Start("127.0.0.2");
         OpenDevice("Гранит №0012");
@@ -233,6 +233,13 @@ public class AppTests : IDisposable
         Until(() => host.Get(() => host.Dialogs.Count) == 1);
         Assert.Contains("Не удалось загрузить настройки из прибора!", Output);
         Assert.True(View<EditText>(Resource.Id.PCNAddress).Enabled);
+        host.Ok();
+        host.Up();
+
+        host.Tap("Гранит №0012");
+        host.Air("Home:2437");
+        Until(() => host.Get(() => host.Dialogs.Count) == 1, 40);
+        Assert.Equal(ViewStates.Visible, View<Button>(Resource.Id.save).Visibility);
     }
 
     [Fact]
@@ -254,7 +261,9 @@ public class AppTests : IDisposable
         Until(On<PatternActivity>);
         WaitForRead();
         host.Type("WiFiPassword", "changed");
+        host.Type("PCNPort", "70000");
         Save();
+        Assert.Equal("5000", panel.Settings["SAG0012"]["port"]);
         Assert.Equal(1, Sql("SELECT COUNT(*) FROM PCN WHERE [Address]='panel.example.org' AND Port=5000"));
         Assert.Equal(1, Sql("SELECT COUNT(*) FROM Device WHERE Name='SAG0012' AND WiFi='Home' AND Password='changed' AND IDPCN=1"));
         Assert.Equal(1, Sql("SELECT COUNT(*) FROM Device"));

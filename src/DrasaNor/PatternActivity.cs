@@ -107,7 +107,7 @@ namespace DrasaNor
             List<string> wifiNames = new List<string>();
             for (int i = 0; i < MainActivity.WiFiNetworks.Count; i++)
             {
-                if (!wifiNames.Any(x => x.Contains(MainActivity.WiFiNetworks[i].Ssid)))
+                if (!wifiNames.Any(x => x == MainActivity.WiFiNetworks[i].Ssid))
                 {
                     wifiNames.Add(MainActivity.WiFiNetworks[i].Ssid);
                 }
@@ -219,9 +219,10 @@ namespace DrasaNor
                 {
                     if (ReConnectToNetwork(newNetwork, MainActivity.wifi, out isNeedWait))
                     {
+                        // The network gets up to 10 s to come up; else the next attempt begins.
                         if (isNeedWait)
                         {
-                            while (!isConnection)
+                            for (int wait = 0; !isConnection && wait < 100; wait++)
                             {
                                 await Task.Delay(100);
                             }                            
@@ -229,7 +230,7 @@ namespace DrasaNor
                         
                         if (MainActivity.wifi.ConnectionInfo?.NetworkId == newNetwork)
                         {
-                            IPAddress ipAddress = new IPAddress(MainActivity.wifi.DhcpInfo.ServerAddress);
+                            IPAddress ipAddress = new IPAddress((uint)MainActivity.wifi.DhcpInfo.ServerAddress);
 
                             using (WebClient wb = new WebClient())
                             {
@@ -358,7 +359,7 @@ namespace DrasaNor
                 command.CommandText = "SELECT * FROM Device WHERE Device.WiFi=@wifi;";
                 command.Parameters.AddWithValue("@wifi", wifiNames.Text);
 
-                var reader = command.ExecuteReader();
+                using var reader = command.ExecuteReader();
 
                 EditText passwordWifi = FindViewById<EditText>(Resource.Id.WiFiPassword);
 
@@ -458,9 +459,10 @@ namespace DrasaNor
                 {
                     if (ReConnectToNetwork(targetNetwork, MainActivity.wifi, out isNeedWait))
                     {
+                        // The network gets up to 10 s to come up; else the next attempt begins.
                         if (isNeedWait)
                         {
-                            while (!isConnection)
+                            for (int wait = 0; !isConnection && wait < 100; wait++)
                             {
                                 await Task.Delay(100);
                             }
@@ -468,7 +470,7 @@ namespace DrasaNor
 
                         if (MainActivity.wifi.ConnectionInfo?.NetworkId == targetNetwork)
                         {
-                            IPAddress ipAddress = new IPAddress(MainActivity.wifi.DhcpInfo.ServerAddress);
+                            IPAddress ipAddress = new IPAddress((uint)MainActivity.wifi.DhcpInfo.ServerAddress);
 
                             string ssid = wifiName.Text;
                             string pwd = passwordWifi.Text;
@@ -477,7 +479,7 @@ namespace DrasaNor
 
                             string tmport = pcnPort.Text;
                             int tmportValue = Convert.ToInt32(GetString(Resource.String.pcnPortValue));
-                            if (!Int32.TryParse(tmport, out tmportValue))
+                            if (!Int32.TryParse(tmport, out tmportValue) || tmportValue < 0 || tmportValue > UInt16.MaxValue)
                             {
                                 tmportValue = Convert.ToInt32(GetString(Resource.String.pcnPortValue));
                             }
@@ -542,6 +544,8 @@ namespace DrasaNor
                                     else
                                     {
                                         ShowMessageBoxOK("Ошибка сохранения настроек! \r\nПроверьте корректность введенных данных и повторите попытку.", false);
+
+                                        break;
                                     }
                                 }
                                 catch (WebException e1)
@@ -618,7 +622,7 @@ namespace DrasaNor
                 command.CommandText = "SELECT * FROM Device LEFT JOIN PCN ON Device.IDPCN=PCN.ID WHERE Device.Name=@name;";
                 command.Parameters.AddWithValue("@name", devicenane);
 
-                var reader = command.ExecuteReader();
+                using var reader = command.ExecuteReader();
 
                 if (reader.HasRows)
                 {
@@ -647,7 +651,7 @@ namespace DrasaNor
             {
                 command.CommandText = "SELECT * FROM Device LEFT JOIN PCN ON Device.IDPCN=PCN.ID ORDER BY Device.ID DESC;";
 
-                var reader = command.ExecuteReader();
+                using var reader = command.ExecuteReader();
 
                 if (reader.HasRows)
                 {
@@ -678,7 +682,7 @@ namespace DrasaNor
                 com.CommandText = "SELECT * FROM Device WHERE Name=@name;";
                 com.Parameters.AddWithValue("@name", devicenane);
 
-                var rd = com.ExecuteReader();
+                using var rd = com.ExecuteReader();
 
                 if (!rd.HasRows)
                 {
@@ -696,7 +700,7 @@ namespace DrasaNor
                         command.Parameters.AddWithValue("@password", pwd);
 
 
-                        var reader = command.ExecuteReader();
+                        using var reader = command.ExecuteReader();
 
                         if (reader.HasRows)
                         {
@@ -744,7 +748,7 @@ namespace DrasaNor
                 com.CommandText = "SELECT * FROM PCN WHERE [Address]=@address AND Port=" + port + ";";
                 com.Parameters.AddWithValue("@address", address);
 
-                var rd = com.ExecuteReader();
+                using var rd = com.ExecuteReader();
 
                 if (!rd.HasRows)
                 {
@@ -756,7 +760,7 @@ namespace DrasaNor
                             "SELECT ID FROM PCN WHERE rowid=last_insert_rowid();";
                         command.Parameters.AddWithValue("@address", address);
 
-                        var reader = command.ExecuteReader();
+                        using var reader = command.ExecuteReader();
 
                         if (reader.HasRows)
                         {
