@@ -373,8 +373,8 @@ namespace DrasaNor
         public void CreatePatternList()
         {
 
-            TableLayout linLay = FindViewById<TableLayout>(Resource.Id.tl_wifi_objects);
-            linLay.RemoveAllViews();
+            TableLayout deviceTable = FindViewById<TableLayout>(Resource.Id.tl_wifi_objects);
+            deviceTable.RemoveAllViews();
 
             int widthPixels = Resources.DisplayMetrics.WidthPixels;
             int heightPixels = Resources.DisplayMetrics.HeightPixels;
@@ -391,13 +391,13 @@ namespace DrasaNor
                 // hint is then shown in finally.
                 if (WiFiNetworks?.Count > 0)
                 {
-                    foreach (ScanResult scaneResult in WiFiNetworks)
+                    foreach (ScanResult scanResult in WiFiNetworks)
                     {
                         //Layout
-                        if (scaneResult.Ssid.Contains("SAG") || scaneResult.Ssid.Contains("SAV"))
+                        if (scanResult.Ssid.Contains("SAG") || scanResult.Ssid.Contains("SAV"))
                         {
                             TableRow tbr = new TableRow(this);
-                            tbr.SetTag(Resource.Id.tl_wifi_objects, Convert.ToString(scaneResult.Ssid));
+                            tbr.SetTag(Resource.Id.tl_wifi_objects, Convert.ToString(scanResult.Ssid));
                             TableRow.LayoutParams tableRowParams =
                               new TableRow.LayoutParams(TableRow.LayoutParams.MatchParent, TableRow.LayoutParams.WrapContent);
 
@@ -406,39 +406,39 @@ namespace DrasaNor
 
                             //Иконка прибора
 
-                            ImageView but1 = new ImageView(this);
-                            but1.SetImageResource(Resource.Drawable.icon_settings_64);
+                            ImageView deviceIcon = new ImageView(this);
+                            deviceIcon.SetImageResource(Resource.Drawable.icon_settings_64);
 
                             var size = (int)(64 * 1f);
                             tableRowParams = new TableRow.LayoutParams(size, size);
                             tableRowParams.SetMargins(2, 0, 2, 0);
                             tableRowParams.Gravity = Android.Views.GravityFlags.Center;
-                            but1.LayoutParameters = tableRowParams;
-                            but1.SetPadding(2, 2, 2, 2);
-                            tbr.AddView(but1);
+                            deviceIcon.LayoutParameters = tableRowParams;
+                            deviceIcon.SetPadding(2, 2, 2, 2);
+                            tbr.AddView(deviceIcon);
 
                             //Наименование прибора
 
-                            TextView etInput = new TextView(this);
+                            TextView nameView = new TextView(this);
                             string hostName = "";
                             // Only the first three characters choose the label. An SSID that
                             // contains SAG or SAV later in the name gets the unknown-device label,
                             // and the suffix after position 3 is always used as the number.
-                            hostName = scaneResult.Ssid.Substring(0, 3) switch
+                            hostName = scanResult.Ssid.Substring(0, 3) switch
                             {
-                                "SAG" => "Гранит №" + scaneResult.Ssid.Substring(3),
-                                "SAV" => "Вектор-С №" + scaneResult.Ssid.Substring(3),
-                                _ => "Неизвестный прибор, №" + scaneResult.Ssid.Substring(3),
+                                "SAG" => "Гранит №" + scanResult.Ssid.Substring(3),
+                                "SAV" => "Вектор-С №" + scanResult.Ssid.Substring(3),
+                                _ => "Неизвестный прибор, №" + scanResult.Ssid.Substring(3),
                             };
 
-                            etInput.Text = hostName;
-                            etInput.SetBackgroundColor(new Color(201, 211, 238));
-                            etInput.SetTextColor(Android.Graphics.Color.White);
+                            nameView.Text = hostName;
+                            nameView.SetBackgroundColor(new Color(201, 211, 238));
+                            nameView.SetTextColor(Android.Graphics.Color.White);
                             var typeface = Android.Graphics.Typeface.CreateFromAsset(this.ApplicationContext.Assets, "fonts/Roboto-Thin.ttf");
-                            etInput.SetTypeface(typeface, Android.Graphics.TypefaceStyle.Normal);
-                            etInput.SetTextColor(Android.Graphics.Color.Black);
-                            etInput.SetTextSize(Android.Util.ComplexUnitType.Px, 32 * densityY);
-                            etInput.SetAllCaps(false);
+                            nameView.SetTypeface(typeface, Android.Graphics.TypefaceStyle.Normal);
+                            nameView.SetTextColor(Android.Graphics.Color.Black);
+                            nameView.SetTextSize(Android.Util.ComplexUnitType.Px, 32 * densityY);
+                            nameView.SetAllCaps(false);
 
                             // Leaves room for the two 64 px icons (128), the text's 16 px left
                             // margin and 12 px more. For example, a 1080 px wide screen gives 924
@@ -446,16 +446,16 @@ namespace DrasaNor
                             int bwidth = widthPixels - 128 - 16 - 12;
                             tableRowParams = new TableRow.LayoutParams(bwidth, (int)(64 * densityY));
                             tableRowParams.SetMargins(16, 8, 0, 8);
-                            etInput.LayoutParameters = tableRowParams;
-                            etInput.SetMaxLines(1);
+                            nameView.LayoutParameters = tableRowParams;
+                            nameView.SetMaxLines(1);
 
-                            etInput.Click += ButEdit_Click;
-                            etInput.Gravity = Android.Views.GravityFlags.CenterVertical | Android.Views.GravityFlags.Left;
+                            nameView.Click += ButEdit_Click;
+                            nameView.Gravity = Android.Views.GravityFlags.CenterVertical | Android.Views.GravityFlags.Left;
                             // The tag holds the raw SSID. ButEdit_Click reads it to know which
                             // device to open.
-                            etInput.SetTag(Resource.Id.tl_wifi_objects, scaneResult.Ssid);
+                            nameView.SetTag(Resource.Id.tl_wifi_objects, scanResult.Ssid);
 
-                            tbr.AddView(etInput);
+                            tbr.AddView(nameView);
 
 
                             //Кнопка для перехода на страницу предустановок
@@ -472,15 +472,15 @@ namespace DrasaNor
 
                             ImageEdit.LayoutParameters = tableRowParams;
                             ImageEdit.Click += ButEdit_Click;
-                            ImageEdit.SetTag(Resource.Id.tl_wifi_objects, scaneResult.Ssid);
+                            ImageEdit.SetTag(Resource.Id.tl_wifi_objects, scanResult.Ssid);
                             tbr.AddView(ImageEdit);
-                            linLay.AddView(tbr);
+                            deviceTable.AddView(tbr);
 
                             //Линия разделитель
                             tbr = new TableRow(this);
                             // The separator row carries the same SSID tag as its device row, so
                             // RemoveRowByTag keeps or removes both together.
-                            tbr.SetTag(Resource.Id.tl_wifi_objects, scaneResult.Ssid);
+                            tbr.SetTag(Resource.Id.tl_wifi_objects, scanResult.Ssid);
                             tableRowParams =
               new TableRow.LayoutParams(widthPixels, TableRow.LayoutParams.WrapContent);
                             tbr.LayoutParameters = tableRowParams;
@@ -499,16 +499,16 @@ namespace DrasaNor
                                 line.SetBackgroundColor(Android.Graphics.Color.Black);
                                 tbr.AddView(line);
                             }
-                            linLay.AddView(tbr);
+                            deviceTable.AddView(tbr);
 
                         }
                     }
                     // This drops any row whose tag no longer matches an SSID in WiFiNetworks.
-                    RemoveRowByTag(linLay);
+                    RemoveRowByTag(deviceTable);
                 }
                 else
                 {
-                    linLay.RemoveAllViews();
+                    deviceTable.RemoveAllViews();
                 }
             }
             catch (Exception e)
@@ -524,7 +524,7 @@ namespace DrasaNor
                 }
                 // When no matching device was found, a hint is shown that tells the user how to
                 // put a device into access-point mode.
-                if (linLay.ChildCount == 0)
+                if (deviceTable.ChildCount == 0)
                 {
                     try
                     {
@@ -550,9 +550,9 @@ namespace DrasaNor
                         text.BringToFront();
 
                         lh.AddView(text);
-                        linLay.AddView(lh);
+                        deviceTable.AddView(lh);
 
-                        linLay.Invalidate();
+                        deviceTable.Invalidate();
                     }
                     catch (Exception e)
                     {
@@ -590,7 +590,7 @@ namespace DrasaNor
         /// </summary>
         private static TableRow FindRowByTag(TableLayout tbl, string tag)
         {
-            string stageTag = null;
+            string rowTag = null;
 
             for (int i = 0; i < tbl.ChildCount;)
             {
@@ -600,9 +600,9 @@ namespace DrasaNor
                 {
                     TableRow row = (TableRow)childView;
 
-                    stageTag = Convert.ToString(row.GetTag(Resource.Id.tl_wifi_objects));
+                    rowTag = Convert.ToString(row.GetTag(Resource.Id.tl_wifi_objects));
 
-                    if (tag == stageTag)
+                    if (tag == rowTag)
                         // Можно будет и удалить, но лучше все-таки вернуть найденную строку
                         return row;
                     else

@@ -57,7 +57,7 @@ namespace DrasaNor
             }
         }
 
-        private string devicenane = "";
+        private string deviceName = "";
 
         private AutoCompleteTextView wifiName;
         private EditText passwordWifi, pcnAddress, pcnPort, pcnObject;
@@ -94,9 +94,9 @@ namespace DrasaNor
             CheckBox checkPassword = FindViewById<CheckBox>(Resource.Id.CheckPassword);
             checkPassword.CheckedChange += CheckPassword_CheckedChange;
 
-            devicenane = Intent.GetStringExtra("wifiName");
+            deviceName = Intent.GetStringExtra("wifiName");
             
-            var device = GetDevice(devicenane);
+            var device = GetDevice(deviceName);
 
             if (device == null)
             {
@@ -205,13 +205,13 @@ namespace DrasaNor
             {
                 previousNetId = MainActivity.wifi.ConnectionInfo.NetworkId;
 
-                WifiConfiguration wifiConfiguration = ConfigurationWifiNetwork(devicenane);
+                WifiConfiguration wifiConfiguration = ConfigurationWifiNetwork(deviceName);
 
                 int newNetwork = MainActivity.wifi.AddNetwork(wifiConfiguration);
 
                 if (newNetwork == -1)
                 {
-                    newNetwork = GetExistingNetworkId(devicenane, MainActivity.wifi);
+                    newNetwork = GetExistingNetworkId(deviceName, MainActivity.wifi);
                 }
 
                 bool isNeedWait = false;
@@ -308,8 +308,8 @@ namespace DrasaNor
                 {
                     if (((TextView)pcnPort).Text == "0" || ((TextView)pcnPort).Text == "")
                     {
-                        int cnt = settings.GetInt("Port", Convert.ToInt32(GetString(Resource.String.pcnPortValue)));
-                        ((TextView)pcnPort).Text = cnt.ToString();
+                        int port = settings.GetInt("Port", Convert.ToInt32(GetString(Resource.String.pcnPortValue)));
+                        ((TextView)pcnPort).Text = port.ToString();
                     }
                     
                     wifiName.Enabled = true;
@@ -443,7 +443,7 @@ namespace DrasaNor
                     MainActivity.conn.Close();
                 }
 
-                WifiConfiguration wifiConfiguration = ConfigurationWifiNetwork(devicenane);
+                WifiConfiguration wifiConfiguration = ConfigurationWifiNetwork(deviceName);
 
                 previousNetId = MainActivity.wifi.ConnectionInfo.NetworkId;
 
@@ -451,7 +451,7 @@ namespace DrasaNor
 
                 if (targetNetwork == -1)
                 {
-                    targetNetwork = GetExistingNetworkId(devicenane, MainActivity.wifi);
+                    targetNetwork = GetExistingNetworkId(deviceName, MainActivity.wifi);
                 }
 
                 bool isNeedWait = false;
@@ -499,7 +499,7 @@ namespace DrasaNor
 
                                 if (idpcn > 0)
                                 {
-                                    GetOrCreateDeviceID(this.devicenane, ssid, pwd, idpcn);
+                                    GetOrCreateDeviceID(this.deviceName, ssid, pwd, idpcn);
                                 }
                             }
                             catch
@@ -526,9 +526,9 @@ namespace DrasaNor
 
                                     var document = parser.ParseDocument(response);
 
-                                    var form = document.QuerySelector<AngleSharp.Html.Dom.IHtmlHeadingElement>("h2");
+                                    var heading = document.QuerySelector<AngleSharp.Html.Dom.IHtmlHeadingElement>("h2");
 
-                                    if (form != null)
+                                    if (heading != null)
                                     {
                                         net_error = null;
 
@@ -610,7 +610,7 @@ namespace DrasaNor
         }
 
 
-        private Device GetDevice(string devicenane)
+        private Device GetDevice(string deviceName)
         {
             if (MainActivity.conn.State == ConnectionState.Closed)
             {
@@ -620,14 +620,14 @@ namespace DrasaNor
             using (SqliteCommand command = MainActivity.conn.CreateCommand())
             {
                 command.CommandText = "SELECT * FROM Device LEFT JOIN PCN ON Device.IDPCN=PCN.ID WHERE Device.Name=@name;";
-                command.Parameters.AddWithValue("@name", devicenane);
+                command.Parameters.AddWithValue("@name", deviceName);
 
                 using var reader = command.ExecuteReader();
 
                 if (reader.HasRows)
                 {
                     Device dev = new Device(
-                        devicenane,
+                        deviceName,
                         reader["WiFi"].ToString(),
                         reader["Password"].ToString(),
                         new PCN(reader["Address"].ToString(), Convert.ToUInt16(reader["Port"]))
@@ -669,7 +669,7 @@ namespace DrasaNor
             return null;
         }
 
-        private int GetOrCreateDeviceID(string devicenane, string ssid, string pwd, int idpcn)
+        private int GetOrCreateDeviceID(string deviceName, string ssid, string pwd, int idpcn)
         {
             if (MainActivity.conn.State == ConnectionState.Closed)
             {
@@ -680,7 +680,7 @@ namespace DrasaNor
             {
                 //Проверка наличия устройства
                 com.CommandText = "SELECT * FROM Device WHERE Name=@name;";
-                com.Parameters.AddWithValue("@name", devicenane);
+                com.Parameters.AddWithValue("@name", deviceName);
 
                 using var rd = com.ExecuteReader();
 
@@ -695,7 +695,7 @@ namespace DrasaNor
                             "@password, " +
                             " " + idpcn + "" +
                             "); " + "SELECT ID FROM Device WHERE rowid=last_insert_rowid();";
-                        command.Parameters.AddWithValue("@name", devicenane);
+                        command.Parameters.AddWithValue("@name", deviceName);
                         command.Parameters.AddWithValue("@wifi", ssid);
                         command.Parameters.AddWithValue("@password", pwd);
 
