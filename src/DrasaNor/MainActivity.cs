@@ -105,7 +105,7 @@ namespace DrasaNor
 
             if (!System.IO.File.Exists(dbFilePath))
             {
-                string message = string.Format("The database failed to create");
+                string message = "The database failed to create";
                 Toast.MakeText(this.ApplicationContext, message, ToastLength.Long).Show();
 
                 FinishAndRemoveTask();
@@ -310,7 +310,7 @@ namespace DrasaNor
                 if (!scanResult)
                 {
                     List<ScanResult> res = wifi.ScanResults.Where(x => x.Frequency > 2400 && x.Frequency < 2500).ToList();
-                    WifiReceiver_OnScanCompleted(res.ToList());
+                    WifiReceiver_OnScanCompleted(res);
                 }
 
                 try
@@ -330,7 +330,7 @@ namespace DrasaNor
             {
                 // No scan is pending, so the next tick may search again.
                 isSearch = false;
-                string message = string.Format("На устройстве выключен Wi-Fi. Включите  Wi-Fi и повторите попытку.");
+                string message = "На устройстве выключен Wi-Fi. Включите  Wi-Fi и повторите попытку.";
                 Toast.MakeText(this.ApplicationContext, message, ToastLength.Long).Show();
             }
         }
@@ -381,7 +381,6 @@ namespace DrasaNor
 
             // Converts dpi to a scale relative to the 160 dpi medium density. For example, a 480
             // dpi screen gives 3.0, so 32 * densityY becomes 96 px text.
-            float density = Resources.DisplayMetrics.Xdpi / (float)Android.Util.DisplayMetricsDensity.Medium;
             float densityY = Resources.DisplayMetrics.Ydpi / (float)Android.Util.DisplayMetricsDensity.Medium;
 
             try
@@ -397,19 +396,19 @@ namespace DrasaNor
                         if (scanResult.Ssid.Contains("SAG") || scanResult.Ssid.Contains("SAV"))
                         {
                             TableRow tbr = new TableRow(this);
-                            tbr.SetTag(Resource.Id.tl_wifi_objects, Convert.ToString(scanResult.Ssid));
+                            tbr.SetTag(Resource.Id.tl_wifi_objects, scanResult.Ssid);
                             TableRow.LayoutParams tableRowParams =
                               new TableRow.LayoutParams(TableRow.LayoutParams.MatchParent, TableRow.LayoutParams.WrapContent);
 
                             tbr.LayoutParameters = tableRowParams;
-                            tableRowParams.SetMargins(0, 16 * 1, 0, 16 * 1);
+                            tableRowParams.SetMargins(0, 16, 0, 16);
 
                             //Иконка прибора
 
                             ImageView deviceIcon = new ImageView(this);
                             deviceIcon.SetImageResource(Resource.Drawable.icon_settings_64);
 
-                            var size = (int)(64 * 1f);
+                            var size = 64;
                             tableRowParams = new TableRow.LayoutParams(size, size);
                             tableRowParams.SetMargins(2, 0, 2, 0);
                             tableRowParams.Gravity = Android.Views.GravityFlags.Center;
@@ -420,11 +419,10 @@ namespace DrasaNor
                             //Наименование прибора
 
                             TextView nameView = new TextView(this);
-                            string hostName = "";
                             // Only the first three characters choose the label. An SSID that
                             // contains SAG or SAV later in the name gets the unknown-device label,
                             // and the suffix after position 3 is always used as the number.
-                            hostName = scanResult.Ssid.Substring(0, 3) switch
+                            string hostName = scanResult.Ssid.Substring(0, 3) switch
                             {
                                 "SAG" => "Гранит №" + scanResult.Ssid.Substring(3),
                                 "SAV" => "Вектор-С №" + scanResult.Ssid.Substring(3),
@@ -484,7 +482,7 @@ namespace DrasaNor
                             tableRowParams =
               new TableRow.LayoutParams(widthPixels, TableRow.LayoutParams.WrapContent);
                             tbr.LayoutParameters = tableRowParams;
-                            tableRowParams.SetMargins(0, 16 * 1, 0, 16 * 1);
+                            tableRowParams.SetMargins(0, 16, 0, 16);
 
                             tbr.SetPadding(0, 0, 0, 0);
                             for (int i = 0; i < 6; i++)

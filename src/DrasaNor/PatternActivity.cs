@@ -306,10 +306,10 @@ namespace DrasaNor
 
                 RunOnUiThread(() =>
                 {
-                    if (((TextView)pcnPort).Text == "0" || ((TextView)pcnPort).Text == "")
+                    if (pcnPort.Text == "0" || pcnPort.Text == "")
                     {
                         int port = settings.GetInt("Port", Convert.ToInt32(GetString(Resource.String.pcnPortValue)));
-                        ((TextView)pcnPort).Text = port.ToString();
+                        pcnPort.Text = port.ToString();
                     }
                     
                     wifiName.Enabled = true;
@@ -331,8 +331,6 @@ namespace DrasaNor
 
         private void CheckPassword_CheckedChange(object sender, CompoundButton.CheckedChangeEventArgs e)
         {
-            CheckBox cb = (CheckBox)sender;
-
             EditText pass = FindViewById<EditText>(Resource.Id.WiFiPassword);
 
             if (e.IsChecked)
